@@ -1,0 +1,129 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.WinForms;
+using Xunit;
+
+namespace WebView2App.Tests
+{
+    public class Form1Tests : IDisposable
+    {
+        // A proxy on 127.0.0.1 that records each request line, serves a GET a page titled after the
+        // address asked for, and refuses CONNECT.
+        private readonly TcpListener proxy = new TcpListener(IPAddress.Loopback, 0);
+        private readonly ConcurrentQueue<string> requests = new ConcurrentQueue<string>();
+        private readonly Form1 form;
+
+        public Form1Tests()
+        {
+            proxy.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)proxy.LocalEndpoint).Port);
+            form = new Form1();
+            form.Show();
+        }
+
+        public void Dispose()
+        {
+            form.Dispose();
+            proxy.Stop();
+        }
+
+        private void Serve()
+        {
+            try
+            {
+                while (true)
+                    using (TcpClient client = proxy.AcceptTcpClient())
+                    using (var reader = new StreamReader(client.GetStream()))
+                    {
+                        string line = reader.ReadLine();
+                        while (!string.IsNullOrEmpty(reader.ReadLine())) { }
+                        requests.Enqueue(line);
+                        string[] parts = line.Split(' ');
+                        byte[] body = Encoding.UTF8.GetBytes("<html><title>Served " + parts[1] + "</title></html>");
+                        string head = parts[0] == "CONNECT" ? "HTTP/1.1 403 Forbidden\r\nContent-Length: 0\r\n"
+                            : "HTTP/1.1 200 OK\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: " + body.Length + "\r\n";
+                        byte[] answer = Encoding.ASCII.GetBytes(head + "Connection: close\r\n\r\n");
+                        client.GetStream().Write(answer, 0, answer.Length);
+                        if (parts[0] != "CONNECT")
+                            client.GetStream().Write(body, 0, body.Length);
+                    }
+            }
+            catch (SocketException)
+            {
+            }
+        }
+
+        private static void Pump(Func<bool> done)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!done() && clock.Elapsed < TimeSpan.FromSeconds(20))
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+            Assert.True(done());
+        }
+
+        [Fact]
+        public void StartOpensTheHomePageAndCaptionFollowsIt()
+        {
+            Assert.Equal("Leon服务 - 就绪", form.Text);
+            Pump(() => requests.Contains("CONNECT www.bing.com:443 HTTP/1.1"));
+            Pump(() => form.Text == "Leon服务 - https://www.bing.com");
+        }
+
+        [Fact]
+        public void EachButtonOpensItsOwnSiteAndTheCaptionTakesItsTitle()
+        {
+            var sites = new Dictionary<string, string>
+            {
+                ["线路图"] = "http://map.site.example/",
+                ["平面图"] = "http://server.example:8001/",
+                ["登陆系统"] = "http://login.site.example/",
+                ["官网"] = "https://docs.site.example/vitepress/teach/mtr7180.html",
+                ["BratadorAPP"] = "https://app.site.example/",
+                ["BratadorAPP(备用）"] = "http://server.example:8010/index.php",
+                ["BratadorGit"] = "http://server.example:2000/",
+            };
+            Pump(() => form.Text.StartsWith("Leon服务 - https://"));
+            Button[] buttons = form.Controls.OfType<Panel>().Single().Controls.OfType<Button>().ToArray();
+            Assert.Equal(sites.Keys, buttons.Select(b => b.Text));
+            foreach (Button button in buttons)
+            {
+                var address = new Uri(sites[button.Text]);
+                button.PerformClick();
+                if (address.Scheme == "https")
+                {
+                    Pump(() => requests.Contains("CONNECT " + address.Host + ":443 HTTP/1.1"));
+                    Pump(() => form.Text == "Leon服务 - " + address.OriginalString);
+                }
+                else
+                {
+                    Pump(() => requests.Contains("GET " + address + " HTTP/1.1"));
+                    Pump(() => form.Text == "Leon服务 - Served " + address);
+                }
+            }
+        }
+
+        [Fact]
+        public void ClosingDisposesTheBrowser()
+        {
+            WebView2 browser = form.Controls.OfType<WebView2>().Single();
+            bool disposedWhenClosing = false;
+            form.FormClosing += (sender, e) => disposedWhenClosing = browser.IsDisposed;
+            Pump(() => form.Text.StartsWith("Leon服务 - https://"));
+            form.Close();
+            Assert.True(disposedWhenClosing);
+        }
+    }
+}
