@@ -49,13 +49,11 @@ namespace WebView2App.Tests
                         while (!string.IsNullOrEmpty(reader.ReadLine())) { }
                         requests.Enqueue(line);
                         string[] parts = line.Split(' ');
-                        byte[] body = Encoding.UTF8.GetBytes("<html><title>Served " + parts[1] + "</title></html>");
-                        string head = parts[0] == "CONNECT" ? "HTTP/1.1 403 Forbidden\r\nContent-Length: 0\r\n"
-                            : "HTTP/1.1 200 OK\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: " + body.Length + "\r\n";
-                        byte[] answer = Encoding.ASCII.GetBytes(head + "Connection: close\r\n\r\n");
+                        string body = parts[0] == "CONNECT" ? "" : "<html><title>Served " + parts[1] + "</title></html>";
+                        string status = body == "" ? "403 Forbidden" : "200 OK\r\nContent-Type: text/html; charset=utf-8";
+                        byte[] answer = Encoding.UTF8.GetBytes("HTTP/1.1 " + status + "\r\nContent-Length: " + Encoding.UTF8.GetByteCount(body)
+                            + "\r\nConnection: close\r\n\r\n" + body);
                         client.GetStream().Write(answer, 0, answer.Length);
-                        if (parts[0] != "CONNECT")
-                            client.GetStream().Write(body, 0, body.Length);
                     }
             }
             catch (SocketException)
