@@ -44,9 +44,11 @@ namespace Microsoft.Web.WebView2.Core
         public string DocumentTitle { get; private set; }
 
         /// <summary>Returns at once; the page loads in the background and the control's
-        /// NavigationCompleted follows on the calling (UI) thread.</summary>
+        /// NavigationCompleted follows on the calling (UI) thread. Task.Yield queues the rest on
+        /// that thread, so the event never comes before Navigate's caller has run on.</summary>
         public async void Navigate(string uri)
         {
+            await Task.Yield();
             DocumentTitle = await Task.Run(() => FetchTitle(uri));
             control.ShowPage(uri, DocumentTitle);
         }
